@@ -194,17 +194,44 @@ namespace norteRo.Metier.Vente
             {
             }
 
-            public int QT_Vte { get { return (int)_Donnee["qt_vte"]; } }
-            public decimal PVS { get { return (decimal)_Donnee["pvs"]; } }
-            public decimal PVTSaisie { get { return (decimal)_Donnee["pvtsaisie"]; } }
-            public bool Defectueux { get { return (bool)_Donnee["defectueux"]; } }
-            public bool IsMessageDefectueux { get { return (bool)_Donnee["messagedefectueux"]; } }
-            public string Libelle { get { return (string)_Donnee["libelle"]; } }
-            public string Code { get { return (string)_Donnee["code"]; } }
-            public bool IsDonneeCarteInterne { get { return (bool)_Donnee["cartecp"]; } }
+            public int QT_Vte
+            {
+                get { return (int)_Donnee["qt_vte"]; }
+            }
+            public decimal PVS
+            {
+                get { return (decimal)_Donnee["pvs"]; }
+            }
+            public decimal PVTSaisie
+            {
+                get { return (decimal)_Donnee["pvtsaisie"]; }
+            }
+            public bool Defectueux
+            {
+                get { return (bool)_Donnee["defectueux"]; }
+            }
+            public bool IsMessageDefectueux
+            {
+                get { return (bool)_Donnee["messagedefectueux"]; }
+            }
+            public string Libelle
+            {
+                get { return (string)_Donnee["libelle"]; }
+            }
+            public string Code
+            {
+                get { return (string)_Donnee["code"]; }
+            }
+            public bool IsDonneeCarteInterne
+            {
+                get { return (bool)_Donnee["cartecp"]; }
+            }
 
             //La carte prépayée vendue, moyen de règlement à venir
-            public DonneeCarte DonneeCartePrePayer { get { return new DonneeCarte { ModReg = new ModReg(_Donnee) }; } }
+            public DonneeCarte DonneeCartePrePayer
+            {
+                get { return new DonneeCarte { ModReg = new ModReg(_Donnee) }; }
+            }
 
             public long? GetNoDetVte()
             {
@@ -238,13 +265,34 @@ namespace norteRo.Metier.Vente
             {
             }
 
-            public string Code { get { return (string)_Donnee["code"]; } }
-            public string Libelle { get { return (string)_Donnee["libelle"]; } }
-            public GTypeReglement TypeReglement { get { return (GTypeReglement)(int)_Donnee["typereglement"]; } }
-            public GComportementReglement ComportementReglement { get { return (GComportementReglement)(int)_Donnee["comportement"]; } }
-            public decimal Rg { get { return (decimal)_Donnee["rg"]; } }
-            public string CodeBon { get { return (string)_Donnee["codebon"]; } }
-            public MetierCPCarte MetierCPCarte { get { return new MetierCPCarte(_Donnee.GetTables("cpcarte").A_Afficher.First()); } }
+            public string Code
+            {
+                get { return (string)_Donnee["code"]; }
+            }
+            public string Libelle
+            {
+                get { return (string)_Donnee["libelle"]; }
+            }
+            public GTypeReglement TypeReglement
+            {
+                get { return (GTypeReglement)(int)_Donnee["typereglement"]; }
+            }
+            public GComportementReglement ComportementReglement
+            {
+                get { return (GComportementReglement)(int)_Donnee["comportement"]; }
+            }
+            public decimal Rg
+            {
+                get { return (decimal)_Donnee["rg"]; }
+            }
+            public string CodeBon
+            {
+                get { return (string)_Donnee["codebon"]; }
+            }
+            public MetierCPCarte MetierCPCarte
+            {
+                get { return new MetierCPCarte(_Donnee.GetTables("cpcarte").A_Afficher.First()); }
+            }
         }
     }
 }

@@ -10,7 +10,10 @@ namespace norteRo.Metier.Vente
     //Facture d'une vente
     public class MetierFacture : MetierTable
     {
-        protected override string NomTable { get { return "facture"; } }
+        protected override string NomTable
+        {
+            get { return "facture"; }
+        }
 
         public decimal MontantNet
         {

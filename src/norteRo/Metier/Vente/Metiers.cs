@@ -35,7 +35,10 @@ namespace norteRo.Metier.Vente
     {
         private string _NomMagasin, _VilleMagasin, _OrdreCheque, _SymboleMonnaie;
 
-        protected override string NomTable { get { return "entvte"; } }
+        protected override string NomTable
+        {
+            get { return "entvte"; }
+        }
 
         public static MetierJourneeVente LoadFromMagasin(ContexteMetier ContexteMetier, long NoMagasin, DateTime DateVte)
         {
@@ -58,13 +61,34 @@ namespace norteRo.Metier.Vente
             return journee;
         }
 
-        public long GetEntVteNoEntVte() { return (long)_Table["no_entvte"]; }
-        public long GetEntVteNoMagasin() { return (long)_Table["no_magasin"]; }
-        public DateTime GetEntVteDateVte() { return (DateTime)_Table["datevte"]; }
-        public string GetNomMagasin() { return _NomMagasin; }
-        public string GetVilleMagasin() { return _VilleMagasin; }
-        public string GetOrdreCheque() { return _OrdreCheque; }
-        public string GetSymboleMonnaire() { return _SymboleMonnaie; }
+        public long GetEntVteNoEntVte()
+        {
+            return (long)_Table["no_entvte"];
+        }
+        public long GetEntVteNoMagasin()
+        {
+            return (long)_Table["no_magasin"];
+        }
+        public DateTime GetEntVteDateVte()
+        {
+            return (DateTime)_Table["datevte"];
+        }
+        public string GetNomMagasin()
+        {
+            return _NomMagasin;
+        }
+        public string GetVilleMagasin()
+        {
+            return _VilleMagasin;
+        }
+        public string GetOrdreCheque()
+        {
+            return _OrdreCheque;
+        }
+        public string GetSymboleMonnaire()
+        {
+            return _SymboleMonnaie;
+        }
 
         public NumberFormatInfo GetNumberFormatInfo()
         {
@@ -77,7 +101,10 @@ namespace norteRo.Metier.Vente
     //Service vendu (retouche, réparation) : suivi ou non, nombre de tickets
     public class MetierTicketService : MetierTable
     {
-        protected override string NomTable { get { return "ticketservice"; } }
+        protected override string NomTable
+        {
+            get { return "ticketservice"; }
+        }
 
         public class TInfoService
         {
@@ -95,7 +122,10 @@ namespace norteRo.Metier.Vente
             get { return new TInfoService { Suivi = (bool)_Table["suivi"], NombreDeCopy = (int)_Table["nombredecopy"] }; }
         }
 
-        public long? GetTicketServiceNoTSParams() { return (long?)_Table["no_tsparams"]; }
+        public long? GetTicketServiceNoTSParams()
+        {
+            return (long?)_Table["no_tsparams"];
+        }
     }
 
     //Suivi d'un service vendu
@@ -103,7 +133,10 @@ namespace norteRo.Metier.Vente
     {
         private static readonly string[] _Contexte = { "no_tsparams", "no_magasin", "no_membre", "prix", "no_detvte" };
 
-        protected override string NomTable { get { return "tssuivis"; } }
+        protected override string NomTable
+        {
+            get { return "tssuivis"; }
+        }
 
         //Service, magasin, membre, prix unitaire en millièmes, ligne de vente
         public void SetTSSuivieContexte(long?[] Contexte)
@@ -112,15 +145,27 @@ namespace norteRo.Metier.Vente
                 _Table[_Contexte[i]] = Contexte[i];
         }
 
-        public void SetTSSuivieNoteClients(string[] NoteClients) { _Table["noteclients"] = NoteClients; }
-        public string[] GetTSSuivieNoteClients() { return (string[])_Table["noteclients"] ?? new string[0]; }
-        public long? GetTSSuivieNoTSSuivis() { return (long?)_Table["no_tssuivis"]; }
+        public void SetTSSuivieNoteClients(string[] NoteClients)
+        {
+            _Table["noteclients"] = NoteClients;
+        }
+        public string[] GetTSSuivieNoteClients()
+        {
+            return (string[])_Table["noteclients"] ?? new string[0];
+        }
+        public long? GetTSSuivieNoTSSuivis()
+        {
+            return (long?)_Table["no_tssuivis"];
+        }
     }
 
     //Carte prépayée interne
     public class MetierCPCarte : MetierTable
     {
-        protected override string NomTable { get { return "cpcarte"; } }
+        protected override string NomTable
+        {
+            get { return "cpcarte"; }
+        }
 
         public MetierCPCarte()
         {
@@ -136,14 +181,23 @@ namespace norteRo.Metier.Vente
             return LoadFrom<MetierCPCarte>(ContexteMetier, "cpcarte.no_cpcarte = " + NoCPCarte);
         }
 
-        public long? GetCPCarteNoCPCarte() { return (long?)_Table["no_cpcarte"]; }
-        public decimal GetCPCarteSolde() { return (decimal)_Table["solde"]; }
+        public long? GetCPCarteNoCPCarte()
+        {
+            return (long?)_Table["no_cpcarte"];
+        }
+        public decimal GetCPCarteSolde()
+        {
+            return (decimal)_Table["solde"];
+        }
     }
 
     //Bon d'achat
     public class MetierBon : MetierTable
     {
-        protected override string NomTable { get { return "bon"; } }
+        protected override string NomTable
+        {
+            get { return "bon"; }
+        }
 
         public static MetierBon LoadFromBon(ContexteMetier ContexteMetier, long NoBon)
         {
@@ -157,22 +211,40 @@ namespace norteRo.Metier.Vente
             return bon;
         }
 
-        public GBonFlag GetBonFlag() { return (GBonFlag)(int)_Table["flag"]; }
-        public string GetBonCode() { return (string)_Table["code"]; }
-        public decimal GetBonMontant() { return (decimal)_Table["montant"]; }
+        public GBonFlag GetBonFlag()
+        {
+            return (GBonFlag)(int)_Table["flag"];
+        }
+        public string GetBonCode()
+        {
+            return (string)_Table["code"];
+        }
+        public decimal GetBonMontant()
+        {
+            return (decimal)_Table["montant"];
+        }
     }
 
     //Carte de membre
     public class MetierCarteClient : MetierTable
     {
-        protected override string NomTable { get { return "carteclient"; } }
+        protected override string NomTable
+        {
+            get { return "carteclient"; }
+        }
 
         public static MetierCarteClient LoadFromCarteClient(ContexteMetier ContexteMetier, long NoCarteClient)
         {
             return LoadFrom<MetierCarteClient>(ContexteMetier, "carteclient.no_carteclient = " + NoCarteClient);
         }
 
-        public long GetCarteClientNoCarteClient() { return (long)_Table["no_carteclient"]; }
-        public long? GetCarteClientNoMembre() { return (long?)_Table["no_membre"]; }
+        public long GetCarteClientNoCarteClient()
+        {
+            return (long)_Table["no_carteclient"];
+        }
+        public long? GetCarteClientNoMembre()
+        {
+            return (long?)_Table["no_membre"];
+        }
     }
 }
