@@ -83,6 +83,7 @@ namespace RepMetier
             _Parent = Parent;
             _RefTable = RefTable;
             _ContexteCMetier = ContexteCMetier;
+            //Une ligne neuve n'est pas en quarantaine
             _Valeurs["quarantaine"] = (int)TypeQuarantaine.Efface;
             RefTable.Construction(this);
         }
