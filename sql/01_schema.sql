@@ -8,7 +8,7 @@ END $$ LANGUAGE plpgsql;
 CREATE TABLE IF NOT EXISTS grille_taille (
     no_grille_taille bigserial PRIMARY KEY,
     libelle text NOT NULL DEFAULT '',
-    groupeclassification text NOT NULL DEFAULT '',
+    groupeclassification text,
     tag text,
     tagmeta text,
     protected boolean NOT NULL DEFAULT false,

@@ -127,15 +127,39 @@ namespace Ventes.Tests
             Assert.Contains("Client : Client membre", facture);
             Assert.Contains("1 x T-shirt coton 15.00", facture);
 
+            Assert.Null(DateExigibilite());
+
+            //Envoyée par mail, avec une échéance pour un règlement en compte
             _Caisse.SetCarteClient(1);
-            VenteSimple(2, "membre@exemple.test");
+            _Fenetre.Ticket = 2;
+            _Caisse.AjouteArticle("TSHIRT", 1, false);
+            _Caisse.AjouteReglement("ec", 15m, null);
+            ParamIDirect.OptionIDirect.PortTicket.IsParametrage = false;
+            try
+            {
+                _Caisse.Valider(false, "membre@exemple.test", false);
+            }
+            finally
+            {
+                ParamIDirect.OptionIDirect.PortTicket.IsParametrage = true;
+            }
             string dossier = Parametre.Chemin("Mail");
-            for (int i = 0; i < 100 && !(Directory.Exists(dossier) && Directory.GetFiles(dossier).Any()); i++)
+            Func<string> message = () => Directory.Exists(dossier) ? String.Concat(Directory.GetFiles(dossier).Select(File.ReadAllText)) : "";
+            for (int i = 0; i < 100 && !message().Contains("application/pdf"); i++)
                 Thread.Sleep(100);
-            string message = File.ReadAllText(Assert.Single(Directory.GetFiles(dossier)));
-            Assert.Contains("membre@exemple.test", message);
-            Assert.Contains("application/pdf", message);
+            Assert.Single(Directory.GetFiles(dossier));
+            Assert.Contains("membre@exemple.test", message());
+            Assert.Contains("application/pdf", message());
             Assert.Single(Spool("edition"));
+            Assert.Equal(DateTime.Today.AddDays(30), DateExigibilite().Value.Date);
+        }
+
+        private DateTime? DateExigibilite()
+        {
+            DateTime? date = null;
+            _Contexte.SQLReader("SELECT dateexigibilite FROM facture ORDER BY no_facture DESC LIMIT 1",
+                data => date = data.DataReader.IsDBNull(0) ? (DateTime?)null : data.DataReader.GetDateTime(0));
+            return date;
         }
 
         [Fact]

@@ -120,6 +120,7 @@ namespace Ventes.Tests
             var export = MetierGrilleTaille.GrilleTaille.Load(_Contexte, depuis);
             var exportee = export.Single(g => g.NoGrilleTaille == grille.GetGrilleTailleNoGrilleTaille());
             Assert.Equal(new[] { "s", "m" }, exportee.Tailles.Select(t => t.Libelle));
+            Assert.Null(exportee.GroupeClassification);
             Assert.DoesNotContain(MetierGrilleTaille.GrilleTaille.Load(_Contexte, DateTime.UtcNow.AddMinutes(5)), g => g.NoGrilleTaille == exportee.NoGrilleTaille);
 
             var etat = new MetaCentral.EtatServeur { ServeurLicenceID = Guid.NewGuid().ToString("N") };

@@ -968,7 +968,7 @@ ORDER BY gt.no_grille_taille, lt.ordre", DateModif.Value.FormatSQLDateTime()), (
                     {
                         grille = new GrilleTaille();
                         grille.Libelle = data.DataReader.GetString(i++);
-                        grille.GroupeClassification = data.DataReader.GetString(i++);
+                        grille.GroupeClassification = data.DataReader[i++] as string;
                         grille.NoGrilleTaille = data.DataReader.GetInt64(i++);
                         grille.Quarantaine = data.DataReader.GetBoolean(i++);
                         grille.LastModif = data.DataReader.GetDateTime(i++);

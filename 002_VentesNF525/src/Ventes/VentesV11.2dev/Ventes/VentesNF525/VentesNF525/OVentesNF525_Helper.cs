@@ -421,7 +421,7 @@ namespace Ventes
                                     lock (_MutexEdition)
                                     {
                                         DateTime? dateechance = null;
-                                        if (metierdebit.RechercherReg("ec") == null)
+                                        if (metierdebit.RechercherReg("ec") != null)
                                             dateechance = DateTime.Now.AddDays(Parametre.CurrentUser.Params.GetInt32("FactDebitDelay"));
                                         autoEvents[0].Set();
                                         var metierfacture = MetierFacture.CreateOrFacture(c, metierdebit.GetLigVteNoLigVte().Value.ToString(), true, dateechance);
