@@ -53,12 +53,26 @@ namespace Ventes.Tests
             return File.Exists(Parametre.Chemin(Fichier)) ? File.ReadAllText(Parametre.Chemin(Fichier)) : "";
         }
 
-        private void VenteSimple(int Ticket, string Email = "", bool Physique = false, bool Exterieure = false)
+        private void VenteSimple(int Ticket, string Email = "", bool Physique = false, bool Exterieure = false, string Reglement = "cb")
         {
             _Fenetre.Ticket = Ticket;
             _Caisse.AjouteArticle("TSHIRT", 1, false);
-            _Caisse.AjouteReglement("cb", 15m, null);
+            _Caisse.AjouteReglement(Reglement, 15m, null);
             _Caisse.Valider(Exterieure, Email, Physique);
+        }
+
+        //Imprimante ticket sans paramétrage : ni ticket, ni question modale
+        private static void SansParametrageTicket(Action Vente)
+        {
+            ParamIDirect.OptionIDirect.PortTicket.IsParametrage = false;
+            try
+            {
+                Vente();
+            }
+            finally
+            {
+                ParamIDirect.OptionIDirect.PortTicket.IsParametrage = true;
+            }
         }
 
         [Fact]
@@ -104,15 +118,7 @@ namespace Ventes.Tests
             Assert.Equal(new[] { "Envoyé à client@exemple.test", "Imprimé" }, Spool("ticket").Select(t => t.Split('\n')[2]));
 
             Vider();
-            ParamIDirect.OptionIDirect.PortTicket.IsParametrage = false;
-            try
-            {
-                VenteSimple(1);
-            }
-            finally
-            {
-                ParamIDirect.OptionIDirect.PortTicket.IsParametrage = true;
-            }
+            SansParametrageTicket(() => VenteSimple(1));
             Assert.Empty(Spool("ticket"));
             Assert.Contains("aucun paramétre", Lire("Journal"));
         }
@@ -131,18 +137,7 @@ namespace Ventes.Tests
 
             //Envoyée par mail, avec une échéance pour un règlement en compte
             _Caisse.SetCarteClient(1);
-            _Fenetre.Ticket = 2;
-            _Caisse.AjouteArticle("TSHIRT", 1, false);
-            _Caisse.AjouteReglement("ec", 15m, null);
-            ParamIDirect.OptionIDirect.PortTicket.IsParametrage = false;
-            try
-            {
-                _Caisse.Valider(false, "membre@exemple.test", false);
-            }
-            finally
-            {
-                ParamIDirect.OptionIDirect.PortTicket.IsParametrage = true;
-            }
+            SansParametrageTicket(() => VenteSimple(2, "membre@exemple.test", Reglement: "ec"));
             string dossier = Parametre.Chemin("Mail");
             Func<string> message = () => Directory.Exists(dossier) ? String.Concat(Directory.GetFiles(dossier).Select(File.ReadAllText)) : "";
             for (int i = 0; i < 100 && !message().Contains("application/pdf"); i++)
