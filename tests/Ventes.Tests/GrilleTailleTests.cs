@@ -128,7 +128,7 @@ namespace Ventes.Tests
             string tag = MetaCentral.GetTag(exportee.NoGrilleTaille, etat.ServeurLicenceID);
             Assert.False(MetierGrilleTaille.GrilleTaille.Importation(_Contexte, new List<MetierGrilleTaille.GrilleTaille> { exportee }, etat));
             MetierGrilleTaille importee = MetierGrilleTaille.LoadFromTagMeta(_Contexte, tag);
-            Assert.True(importee.GettGrilleTailleProtected());
+            Assert.True(importee.GetGrilleTailleProtected());
             Assert.Equal("c-export", importee.GetGrilleTailleLibelle());
 
             exportee.Tailles[1].Libelle = "l";

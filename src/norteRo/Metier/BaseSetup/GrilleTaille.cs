@@ -21,7 +21,7 @@ namespace norteRo.Metier.BaseSetup
     {
         private readonly IParamsValues _ParamsValues;
         private TClassTable _GrilleTaille;
-        private const string chaine = "§6xs§5xs§4xs§3xs§2xs§xs§s§m§l§xl§2xl§3xl§4xl§5xl§6xl§7xl§xs-s§s-m$m-l§l-xl§xl-2xl&§xs/s§s/m$m/l§l/xl§xl/2xl";
+        private const string ordreTailles = "§6xs§5xs§4xs§3xs§2xs§xs§s§m§l§xl§2xl§3xl§4xl§5xl§6xl§7xl§xs-s§s-m$m-l§l-xl§xl-2xl&§xs/s§s/m$m/l§l/xl§xl/2xl";
         protected bool _Importation;
 
 
@@ -180,7 +180,7 @@ namespace norteRo.Metier.BaseSetup
             return (string)_GrilleTaille["tag"];
         }
 
-        public bool GettGrilleTailleProtected()
+        public bool GetGrilleTailleProtected()
         {
             return (_GrilleTaille["protected"] != null && (bool)_GrilleTaille["protected"]);
         }
@@ -460,7 +460,7 @@ namespace norteRo.Metier.BaseSetup
                 retour.Add(6);
             }
 
-            if(GettGrilleTailleProtected() && !_Importation)
+            if(GetGrilleTailleProtected() && !_Importation)
             {
                 retour.Add(7);
             }
@@ -540,8 +540,8 @@ namespace norteRo.Metier.BaseSetup
             tailles.Sort(
                 (LibTaille x, LibTaille y) => {
 
-                    string libellex = StantandartisationDeLibelle(x.Libelle);
-                    string libelley = StantandartisationDeLibelle(y.Libelle);
+                    string libellex = StandardisationDeLibelle(x.Libelle);
+                    string libelley = StandardisationDeLibelle(y.Libelle);
 
                     return OrdreNaturel(libellex, libelley);
                 }
@@ -581,8 +581,8 @@ namespace norteRo.Metier.BaseSetup
 
             if (XMLXLX && XMLXLY)
             {
-                int indexX = chaine.IndexOf("§" + libellex);
-                int indexY = chaine.IndexOf("§" + libelley);
+                int indexX = ordreTailles.IndexOf("§" + libellex);
+                int indexY = ordreTailles.IndexOf("§" + libelley);
 
                 if (indexX < 0 && !libellex.EndsWith("xs"))
                     indexX = 99;
@@ -609,8 +609,8 @@ namespace norteRo.Metier.BaseSetup
             bool nouveauneY = IsEnfant(libelley);
             if (nouveauneX && nouveauneY)
             {
-                decimal intX = Extration(libellex);
-                decimal intY = Extration(libelley);
+                decimal intX = Extraction(libellex);
+                decimal intY = Extraction(libelley);
 
                 bool nouveauneMoisX = IsEnfantMois(libellex);
                 bool nouveauneMoisY = IsEnfantMois(libelley);
@@ -649,8 +649,8 @@ namespace norteRo.Metier.BaseSetup
 
             if (isNumberX && isNumberY)
             {
-                decimal intX = Extration(libellex);
-                decimal intY = Extration(libelley);
+                decimal intX = Extraction(libellex);
+                decimal intY = Extraction(libelley);
                 int res = intX.CompareTo(intY);
                 if (res == 0)
                 {
@@ -671,7 +671,7 @@ namespace norteRo.Metier.BaseSetup
 
         }
 
-        private decimal Extration(string libtaille)
+        private decimal Extraction(string libtaille)
         {
             Regex regNumber = new Regex(@"^(?<num>[0-9]+)([^0-9].*|)$");
             foreach (Match regMatch in regNumber.Matches(libtaille))
@@ -714,7 +714,7 @@ namespace norteRo.Metier.BaseSetup
             return (libTaille[0] >= '0' && libTaille[0] <= '9');
         }
 
-        private string StantandartisationDeLibelle(string libTaille)
+        private string StandardisationDeLibelle(string libTaille)
         {
             libTaille = libTaille.ToLower();
             switch (libTaille)
@@ -794,8 +794,8 @@ namespace norteRo.Metier.BaseSetup
             grille.Sort(
                 (LibTaille x, LibTaille y) => {
 
-                    string libellex = StantandartisationDeLibelle(x.Libelle);
-                    string libelley = StantandartisationDeLibelle(y.Libelle);
+                    string libellex = StandardisationDeLibelle(x.Libelle);
+                    string libelley = StandardisationDeLibelle(y.Libelle);
 
                     return OrdreNaturel(libellex, libelley);
                 }
@@ -913,7 +913,7 @@ namespace norteRo.Metier.BaseSetup
 
         #endregion
 
-        #region Serivce
+        #region Service
         [Description("Grille de tailles des produits")]
         public class GrilleTaille
         {
@@ -1001,22 +1001,22 @@ ORDER BY gt.no_grille_taille, lt.ordre", DateModif.Value.FormatSQLDateTime()), (
                 ContexteMetier.Logs.Info("Importation des grilles : " + grilles.Count.ToString());
                 foreach (GrilleTaille grille in grilles)// Boucle de grille de taille
                 {
-                    MetierGrilleTaille taille = MetierGrilleTaille.LoadFromTagMeta(ContexteMetier, MetaCentral.GetTag(grille.NoGrilleTaille, EtatServeur.ServeurLicenceID));
-                    if (taille == null)
+                    MetierGrilleTaille metierGrilleTaille = MetierGrilleTaille.LoadFromTagMeta(ContexteMetier, MetaCentral.GetTag(grille.NoGrilleTaille, EtatServeur.ServeurLicenceID));
+                    if (metierGrilleTaille == null)
                     {
-                        taille = new MetierGrilleTaille(ContexteMetier.UserParams);
-                        taille.SetGrilleTailleTagMeta(MetaCentral.GetTag(grille.NoGrilleTaille, EtatServeur.ServeurLicenceID));
+                        metierGrilleTaille = new MetierGrilleTaille(ContexteMetier.UserParams);
+                        metierGrilleTaille.SetGrilleTailleTagMeta(MetaCentral.GetTag(grille.NoGrilleTaille, EtatServeur.ServeurLicenceID));
                     }
 
-                    taille.SetGrilleTailleLibelle(EtatServeur.MetaComportement.Prefix + grille.Libelle);
+                    metierGrilleTaille.SetGrilleTailleLibelle(EtatServeur.MetaComportement.Prefix + grille.Libelle);
 
-                    taille.SetGrilleTailleGroupeClassification(grille.GroupeClassification);
-                    taille.SetGrilleTailleProtected(true);
-                    taille._Importation = true;
+                    metierGrilleTaille.SetGrilleTailleGroupeClassification(grille.GroupeClassification);
+                    metierGrilleTaille.SetGrilleTailleProtected(true);
+                    metierGrilleTaille._Importation = true;
 
                     Dictionary<string, LibTaille> mapLibTaille = new Dictionary<string, LibTaille>();
 
-                    foreach (var libtaille in taille.GetLibTailles())
+                    foreach (var libtaille in metierGrilleTaille.GetLibTailles())
                     {
                         if (libtaille.NoLibTaille != null)
                         {
@@ -1045,7 +1045,7 @@ ORDER BY gt.no_grille_taille, lt.ordre", DateModif.Value.FormatSQLDateTime()), (
                         }
                         else
                         {
-                            mapLibTaille.Add(TagTaille, taille.AddTaille(tailleservice.Libelle, tailleservice.Ordre));
+                            mapLibTaille.Add(TagTaille, metierGrilleTaille.AddTaille(tailleservice.Libelle, tailleservice.Ordre));
                         }
                         mapLibTaille[TagTaille].TagMeta = TagTaille;
                     }
@@ -1053,7 +1053,7 @@ ORDER BY gt.no_grille_taille, lt.ordre", DateModif.Value.FormatSQLDateTime()), (
                     try
                     {
                         ContexteMetier.Logs.Info("Importation de grille : " + grille.NoGrilleTaille?.ToString());
-                        taille.Sauvegarde(ContexteMetier, false);
+                        metierGrilleTaille.Sauvegarde(ContexteMetier, false);
                     }
                     catch (Exception e)
                     {
