@@ -82,7 +82,7 @@ namespace norteRo.Metier.BaseSetup
                     InsUpdateMagic UpdateOrdre = new InsUpdateMagic("libtaille",
                         new Field[] { new Field("ordre", "%nil%")},
                         this["no_libtaille"].ToString());
-                    EnCours.Insert(0, (Instruction)UpdateOrdre);
+                    EnCours.Insert(0, UpdateOrdre);
                 }
 
                 base.ConstructionWrite(Fields, EnCours, Pos, ErreurStop);
@@ -99,7 +99,7 @@ namespace norteRo.Metier.BaseSetup
             EvAvantSauvegarde += delegate (object sender, ContexteMetierEventArgs e)
             {
                 bool modifOrdre = false;
-                foreach (TClassTable Libelle in (TClassTable)_GrilleTaille.GetTables("libtaille"))
+                foreach (TClassTable Libelle in _GrilleTaille.GetTables("libtaille"))
                 {
                     modifOrdre |= Libelle.GetIsModifDonnee("ordre");
                 }
@@ -108,15 +108,12 @@ namespace norteRo.Metier.BaseSetup
                 {
                     //Il faut notifier tous les libellés pour que la valeur
                     // s'inscrive si besoin dans la reptxn
-                    foreach (TClassTable Libelle in (TClassTable)_GrilleTaille.GetTables("libtaille"))
+                    foreach (TClassTable Libelle in _GrilleTaille.GetTables("libtaille"))
                     {
                         Libelle.SetModifDonnee("ordre");
                     }
                 }
-                return;
-
-
-                 };
+            };
         }
         #region méthodes de base
 
@@ -153,19 +150,19 @@ namespace norteRo.Metier.BaseSetup
 
         public string GetLibTailleLibelle(MagicNumber MagicLibtaille)
         {
-            object retour = ((TClassTable)(_GrilleTaille.GetTables("libtaille")))[MagicLibtaille]["libelle"];
+            object retour = _GrilleTaille.GetTables("libtaille")[MagicLibtaille]["libelle"];
             if (retour == null) return "";
             return (string)retour;
         }
         public int GetLibTailleOrdre(MagicNumber MagicLibtaille)
         {
-            object retour = ((TClassTable)(_GrilleTaille.GetTables("libtaille")))[MagicLibtaille]["ordre"];
+            object retour = _GrilleTaille.GetTables("libtaille")[MagicLibtaille]["ordre"];
             if (retour == null) return 0;
             return (int)retour;
         }
         public Int64 GetLibTailleNoLibTaille(MagicNumber MagicLibtaille)
         {
-            object retour = ((TClassTable)(_GrilleTaille.GetTables("libtaille")))[MagicLibtaille]["no_libtaille"];
+            object retour = _GrilleTaille.GetTables("libtaille")[MagicLibtaille]["no_libtaille"];
             if (retour == null) return 0;
             return (Int64)retour;
         }
@@ -211,7 +208,7 @@ namespace norteRo.Metier.BaseSetup
         }
         public void SetLibTailleLibelle(MagicNumber MagicLibtaille, string Libelle)
         {
-            ((TClassTable)(_GrilleTaille.GetTables("libtaille")))[MagicLibtaille]["libelle"] = Libelle.Trim().ToLower();
+            _GrilleTaille.GetTables("libtaille")[MagicLibtaille]["libelle"] = Libelle.Trim().ToLower();
         }
         public void SetLibTailleOrdre(MagicNumber MagicLibtaille, int Ordre)
         {
@@ -219,14 +216,14 @@ namespace norteRo.Metier.BaseSetup
             {
                 throw new UEG_Exception(16777378, LoadPack.StringFormat("L'ordre doit être comprise entre 1 et {0}", _ParamsValues.LocalComportement.NombreMaxTaille));
             }
-            ((TClassTable)(_GrilleTaille.GetTables("libtaille")))[MagicLibtaille]["ordre"] = Ordre;
+            _GrilleTaille.GetTables("libtaille")[MagicLibtaille]["ordre"] = Ordre;
         }
         public List<LibTaille> GetLibTailles()
         {
             List<LibTaille> tailles = new List<LibTaille>();
             Dictionary<int, TClassTable> TablesTailles = new Dictionary<int, TClassTable>();
 
-            foreach (TClassTable table in (TClassTable)_GrilleTaille.GetTables("libtaille"))
+            foreach (TClassTable table in _GrilleTaille.GetTables("libtaille"))
             {
                 if (!TablesTailles.ContainsKey((int)table["ordre"]))
                 {
@@ -260,7 +257,7 @@ namespace norteRo.Metier.BaseSetup
             List<LibTaille> tailles = new List<LibTaille>();
             Dictionary<int, TClassTable> TablesTailles = new Dictionary<int, TClassTable>();
 
-            foreach (TClassTable table in (TClassTable)_GrilleTaille.GetTables("libtaille"))
+            foreach (TClassTable table in _GrilleTaille.GetTables("libtaille"))
             {
                 if (!TablesTailles.ContainsKey((int)table["ordre"]) && table["no_libtaille"] != null)
                 {
@@ -273,13 +270,13 @@ namespace norteRo.Metier.BaseSetup
 
         public MagicNumber AddLibTaille()
         {
-            TClassTable newTable = ((TClassTables)_GrilleTaille.GetTables("libtaille")).AddNewClassTable();
+            TClassTable newTable = _GrilleTaille.GetTables("libtaille").AddNewClassTable();
             return newTable.MagicNumber;
         }
 
         public MagicNumber AddLibTaille(string Libelle, int Ordre)
         {
-            TClassTable newTable = ((TClassTables)_GrilleTaille.GetTables("libtaille")).AddNewClassTable();
+            TClassTable newTable = _GrilleTaille.GetTables("libtaille").AddNewClassTable();
             SetLibTailleLibelle(newTable.MagicNumber, Libelle);
             SetLibTailleOrdre(newTable.MagicNumber, Ordre);
             return newTable.MagicNumber;
@@ -287,7 +284,7 @@ namespace norteRo.Metier.BaseSetup
 
         public LibTaille AddTaille(string Libelle, int Ordre)
         {
-            TClassTable newTable = ((TClassTables)_GrilleTaille.GetTables("libtaille")).AddNewClassTable();
+            TClassTable newTable = _GrilleTaille.GetTables("libtaille").AddNewClassTable();
             SetLibTailleLibelle(newTable.MagicNumber, Libelle);
             SetLibTailleOrdre(newTable.MagicNumber, Ordre);
             return new LibTaille(newTable);
@@ -295,7 +292,7 @@ namespace norteRo.Metier.BaseSetup
 
         public void DeleteLibTaille(MagicNumber MagicLibTaille)
         {
-            ((TClassTable)_GrilleTaille.GetTables("libtaille")).Delete(MagicLibTaille);
+            _GrilleTaille.GetTables("libtaille").Delete(MagicLibTaille);
         }
 
 
@@ -430,7 +427,7 @@ namespace norteRo.Metier.BaseSetup
         {
             List<int> retour = new List<int>();
 
-            foreach (TClassTable libelle in (TClassTable)_GrilleTaille.GetTables("libtaille"))
+            foreach (TClassTable libelle in _GrilleTaille.GetTables("libtaille"))
             {
                 if ((string)libelle["libelle"] == "" || (string)libelle["libelle"] == null)
                 {
@@ -450,7 +447,7 @@ namespace norteRo.Metier.BaseSetup
 
             int nb = 0; //Permet de savoir si des tailles doivent être saisies
 
-            foreach (TLibTaille libelle in ((TClassTable)_GrilleTaille.GetTables("libtaille")).A_Afficher)
+            foreach (TLibTaille libelle in _GrilleTaille.GetTables("libtaille").A_Afficher)
             {
                 nb++;
             }
