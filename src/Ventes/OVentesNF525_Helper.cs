@@ -124,7 +124,6 @@ using Table.sec;
 
 using Impression;
 
-using System.Collections;
 using System.Threading;
 
 namespace Ventes
@@ -210,8 +209,7 @@ namespace Ventes
                                                     ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket.TicketService(c, metierticketservice, email, metierdebit, metiersuiviservice.GetTSSuivieNoteClients(), null, j, metiersuiviservice.GetTSSuivieNoTSSuivis(), forcePhysique);
                                             }
                                         }, null, null);
-                                        WaitHandle[] waitHandles = autoEvents;
-                                        WaitHandle.WaitAll(waitHandles, 60000, true);
+                                        WaitHandle.WaitAll(autoEvents, 60000, true);
                                     }
                                 };
                                 Window.LoadData("");
@@ -254,8 +252,7 @@ namespace Ventes
                                             ImpressionDirect.ParamIDirect.OptionIDirect.PortCheque.PrintCheque(c, optionCheque);
                                         }
                                     });
-                                WaitHandle[] waitHandles = autoEvents;
-                                WaitHandle.WaitAll(waitHandles, 60000, true);
+                                WaitHandle.WaitAll(autoEvents, 60000, true);
                             }
                         }
                         if ((modreg.ComportementReglement & GComportementReglement.CP) == GComportementReglement.CP && ParamIDirect.OptionIDirect.PortTicket.IsParametrage)
@@ -269,8 +266,7 @@ namespace Ventes
                                 AutoResetEvent[] autoEvents = new AutoResetEvent[1];
                                 autoEvents[0] = new AutoResetEvent(false);
                                 LienSGBDM.SGBDM.Action(_FenetreVente.GetForm(), c => { lock (_MutexEdition) { autoEvents[0].Set(); ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket.PrintBonCD(c, modreg); } });
-                                WaitHandle[] waitHandles = autoEvents;
-                                WaitHandle.WaitAll(waitHandles, 60000, true);
+                                WaitHandle.WaitAll(autoEvents, 60000, true);
                             }
                         }
                     }
@@ -378,8 +374,7 @@ namespace Ventes
                             }
                         }
                     );
-                    WaitHandle[] waitHandles2 = autoEvents2;
-                    WaitHandle.WaitAll(waitHandles2, 60000, true);
+                    WaitHandle.WaitAll(autoEvents2, 60000, true);
 
                     if (listCpCarte.Count > 0 && ImpressionDirect.ParamIDirect.OptionIDirect.EditeTicketCP_Carte)
                     {
@@ -398,13 +393,12 @@ namespace Ventes
                                         autoEvents[0].Set();
                                         foreach (var noCarteInterne in listCpCarte)
                                         {
-                                            MetierCPCarte metiercpcarte = MetierCPCarte.LoadFromCPCarte(c, Convert.ToInt64(noCarteInterne));
+                                            MetierCPCarte metiercpcarte = MetierCPCarte.LoadFromCPCarte(c, noCarteInterne);
                                             ImpressionDirect.ParamIDirect.OptionIDirect.PortTicket.TicketCartePrePayer(c, metiercpcarte, email, metierdebit, forcePhysique);
                                         }
                                     }
                                 });
-                            WaitHandle[] waitHandles = autoEvents;
-                            WaitHandle.WaitAll(waitHandles, 60000, true);
+                            WaitHandle.WaitAll(autoEvents, 60000, true);
                         }
                     }
 
@@ -432,7 +426,6 @@ namespace Ventes
                                             {
                                                 foreach (var CustomReport in listReport)
                                                 {
-                                                    var customreportOption = new CustomReports.CustomReportFormater(c.IsolatedMode || c.ModeEcoleCaisse || modeecole, "SPECIMEN");
                                                     UMessage Message = new UMessage();
                                                     TOptionPort.BalisePDF(c, metierdebit, Message, metierfacture.MontantNet, false, metierfacture.GetFactureDateExigibilite(), metierfacture.GetFactureNumero(), "", "", "Facture", TOptionPort.ParametreHTML("facture.html", c.UserParams.LocalComportement.OptionVente.ParamsMessageFacturePDF));
                                                     Message.Subject = LoadResources.LoadPack.StringFormat(c.UserParams.GetString("ParamsMessageFacturePDFtitre"), metierdebit.MetierJourneeVente.GetEntVteDateVte(), metierdebit.MetierJourneeVente.GetNomMagasin());
@@ -444,8 +437,7 @@ namespace Ventes
                                         }
                                     }
                                 });
-                            WaitHandle[] waitHandles = autoEvents;
-                            WaitHandle.WaitAll(waitHandles, 60000, true);
+                            WaitHandle.WaitAll(autoEvents, 60000, true);
                         }
                         else
                         {
@@ -477,12 +469,12 @@ namespace Ventes
                     if (RenduMonnaies != 0 && _IsAfficheur())
                     {
                         ImpressionDirect.Afficheur.GestionAfficheur.AfficheurEnCours.ModeVente = true;
-                        ImpressionDirect.Afficheur.DonneeVente dd = new DonneeVente();
-                        dd.Total = true;
-                        dd.Symbole = _MetierJourneeVente.GetSymboleMonnaire();
-                        dd.PrixTotal = -RenduMonnaies;
-                        dd.Text = LoadResources.LoadPack.Translate("Rendu monnaie");
-                        ImpressionDirect.Afficheur.GestionAfficheur.AfficheurEnCours.QueueVente.Enqueue(dd);
+                        ImpressionDirect.Afficheur.DonneeVente donnee = new DonneeVente();
+                        donnee.Total = true;
+                        donnee.Symbole = _MetierJourneeVente.GetSymboleMonnaire();
+                        donnee.PrixTotal = -RenduMonnaies;
+                        donnee.Text = LoadResources.LoadPack.Translate("Rendu monnaie");
+                        ImpressionDirect.Afficheur.GestionAfficheur.AfficheurEnCours.QueueVente.Enqueue(donnee);
                     }
                 }
 
